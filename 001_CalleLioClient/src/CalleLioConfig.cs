@@ -1,0 +1,15 @@
+using System;
+using System.Net.Http.Json;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace CalleLio.Client
+{
+    public sealed record CalleLioConfig(Uri BaseUrl, string PublishableKey)
+    {
+        /// <summary>
+        /// Defaults to 10 seconds unless set in an initializer.
+        /// </summary>
+        public TimeSpan RequestTimeout { get; init; } = TimeSpan.FromSeconds(10);
+    }
+}

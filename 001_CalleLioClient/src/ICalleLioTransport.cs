@@ -1,0 +1,20 @@
+using System;
+using System.Net.Http.Json;
+using System.Text.Json.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace CalleLio.Client
+{
+    /// <summary>
+    /// The contract that encoded messages travel over. Each publish names a topic and states
+    /// whether delivery must be reliable.
+    /// </summary>
+    public interface ICalleLioTransport
+    {
+        Task PublishDataAsync(byte[] data, bool reliable, string topic, CancellationToken cancellationToken = default);
+        event Action<byte[], string>? DataReceived;          // data, topic
+        event Action? ParticipantConnected;
+        event Action? Disconnected;
+    }
+}

@@ -1,0 +1,29 @@
+namespace CalleLio.Client.Protocol;
+
+/// <summary>
+/// Snapshot budget constants and rect rounding (protocol.md §22.1).
+/// </summary>
+public static class LayoutBudget
+{
+    /// <summary>Encrypted data payload ceiling (§22.1).</summary>
+    public const int MaxDataPacketBytes = 15 * 1024;
+
+    /// <summary>Target serialized snapshot size.</summary>
+    public const int TargetSnapshotBytes = 13 * 1024;
+
+    /// <summary>Recommended maximum element count; the serialized budget wins.</summary>
+    public const int RecommendedMaxElements = 70;
+
+    /// <summary>Label character cap (§22.1).</summary>
+    public const int MaxLabelLength = 32;
+
+    /// <summary>Decimal places kept for normalized rect values.</summary>
+    public const int RectPrecision = 4;
+
+    /// <summary>Rounds each component to <see cref="RectPrecision"/> decimal places.</summary>
+    public static NormalizedRect Round(NormalizedRect rect) => new(
+        Math.Round(rect.X, RectPrecision),
+        Math.Round(rect.Y, RectPrecision),
+        Math.Round(rect.W, RectPrecision),
+        Math.Round(rect.H, RectPrecision));
+}
