@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 
 namespace CalleLio.Client;
 
-public sealed class CalleLioClient
+public sealed class CalleLioClient : ICalleLioSessionApi
 {
     /// <summary>
     /// Web defaults give camelCase names and case-insensitive reads; null fields such as an absent

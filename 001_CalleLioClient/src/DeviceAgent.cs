@@ -28,6 +28,7 @@ namespace CalleLio.Client
 
         public ConsentLevel Consent => _consent;
         public string? ControllerIdentity => _controllerIdentity;
+        public bool ControlPreauthorized { get; private set; }
 
         public void Start()
         {
@@ -61,7 +62,7 @@ namespace CalleLio.Client
             _consent = ConsentLevel.Control;
             _controllerIdentity = agentIdentity;
             Send(new ControlGrantedPayload(agentIdentity));
-            _options.Callbacks.OnConsentChanged(ConsentLevel.Control, agentIdentity);
+            _options.Callbacks.OnConsentChanged?.Invoke(ConsentLevel.Control, agentIdentity);
             // Fire-and-forget; cancellation ends the delay quietly through the catch below.
             _ = ExpireControlAsync(lease);
         }
@@ -77,7 +78,7 @@ namespace CalleLio.Client
             // Revoking when nobody holds control sends nothing but still notifies the callback of
             // View.
             if (previousController is not null) Send(new ControlRevokedPayload(previousController));
-            _options.Callbacks.OnConsentChanged(ConsentLevel.View, null);
+            _options.Callbacks.OnConsentChanged?.Invoke(ConsentLevel.View, null);
         }
 
         private async Task ExpireControlAsync(CancellationTokenSource lease)
@@ -93,6 +94,16 @@ namespace CalleLio.Client
             {
             }
         }
+
+        public void SetControlPreauthorized(bool value)
+        {
+            ControlPreauthorized = value;
+            AdvertiseConsentState();
+        }
+
+        public void AdvertiseConsentState() => Send(new ConsentStatePayload(ControlPreauthorized));
+
+        public void ReportQuality(QualityStatePayload state) => Send(state);
 
         public void AnnounceEnd(string reason)
         {
@@ -144,10 +155,11 @@ namespace CalleLio.Client
 
         private static string Fingerprint(LayoutDeltaPayload snapshot)
         {
-            // Fixed session id, zero sequence and epoch timestamp make the encoding depend only on
-            // the snapshot, so equal layouts give equal strings.
+            // Fixed session id, command id, zero sequence and epoch timestamp make the encoding
+            // depend only on the snapshot, so equal layouts give equal strings.
+            var message = WireCodec.BuildMessage(snapshot, "fp", 0, null, null, DateTimeOffset.UnixEpoch);
             return Encoding.UTF8.GetString(
-                WireCodec.Encode(WireCodec.BuildMessage(snapshot, "fp", 0, null, null, DateTimeOffset.UnixEpoch)));
+                WireCodec.Encode(message with { Envelope = message.Envelope with { CommandId = "fp" } }));
         }
 
         private void HandleParticipantConnected()
@@ -170,7 +182,7 @@ namespace CalleLio.Client
         private void HandleDisconnected()
         {
             if (_stopped) return;
-            _options.Callbacks.OnEnded("room_disconnected");
+            _options.Callbacks.OnEnded?.Invoke("room_disconnected");
         }
 
         private ValidationContext Context(string sender) => new(
@@ -199,7 +211,7 @@ namespace CalleLio.Client
             {
                 case PointerMovePayload move:
                     if (!_validator.Validate(message, Context(sender)).Ok) return;
-                    _options.Callbacks.OnLaser(new NormalizedPoint(move.X, move.Y));
+                    _options.Callbacks.OnLaser?.Invoke(new NormalizedPoint(move.X, move.Y));
                     // Each move cancels the previous hide timer, so the pointer hides only
                     // LaserHideDelay after the last move.
                     _laserHide?.Cancel();
@@ -210,7 +222,7 @@ namespace CalleLio.Client
                         try
                         {
                             await Task.Delay(_options.LaserHideDelay, cts.Token).ConfigureAwait(false);
-                            _options.Callbacks.OnLaser(null);
+                            _options.Callbacks.OnLaser?.Invoke(null);
                         }
                         catch (OperationCanceledException)
                         {
@@ -312,10 +324,16 @@ namespace CalleLio.Client
                     });
                     break;
                 }
+                case QualityRequestPayload quality:
+                    if (!_validator.Validate(message, Context(sender)).Ok) return;
+                    // An unknown profile is refused on the wire and nothing changes.
+                    if (CaptureProfile.Find(quality.Profile) is null) Send(new QualityStatePayload(quality.Profile, 0, 0, 0, 0, "rejected"));
+                    else _options.Callbacks.OnQualityRequested?.Invoke(quality.Profile);
+                    break;
                 case SessionEndPayload end:
                     if (!_validator.Validate(message, Context(sender)).Ok) return;
                     // A missing reason falls back to "agent_end".
-                    _options.Callbacks.OnEnded(end.Reason ?? "agent_end");
+                    _options.Callbacks.OnEnded?.Invoke(end.Reason ?? "agent_end");
                     break;
             }
         }

@@ -9,4 +9,5 @@ public sealed record DeviceAgentCallbacks(
     Action<ControlRequestedPayload> OnControlRequested,
     Action<ConsentLevel, string>? OnConsentChanged = null,
     Action<NormalizedPoint?>? OnLaser = null,
-    Action<string>? OnEnded = null);
+    Action<string>? OnEnded = null,
+    Action<string>? OnQualityRequested = null);

@@ -18,7 +18,8 @@ public sealed record DeviceTokenResponse(
     [property: JsonPropertyName("roomName")] string RoomName,
     [property: JsonPropertyName("livekitUrl")] string LivekitUrl,
     [property: JsonPropertyName("deviceToken")] string DeviceToken,
-    [property: JsonPropertyName("identity")] string Identity);
+    [property: JsonPropertyName("identity")] string Identity,
+    [property: JsonPropertyName("deviceSessionToken")] string DeviceSessionToken);
 
 /// <summary>
 /// Status is the HTTP status; Code is the server's error code, or "http_error" or "empty_response"

@@ -139,7 +139,7 @@ public class LiveSupportSession : IAsyncDisposable
     private async Task<string> RefreshTokenAsync(CancellationToken token)
     {
         if (SessionId == null) throw new InvalidOperationException("Session has not started.");
-        var response = await _client.CreateDeviceTokenAsync(SessionId, token).ConfigureAwait(false);
+        var response = await _client.RefreshDeviceTokenAsync(SessionId, _deviceToken, token).ConfigureAwait(false);
         // The device session token is replaced under the lock so consent posts and server cleanup
         // read a consistent token after a refresh.
         lock (_disposeSync) _deviceToken = response.DeviceSessionToken;

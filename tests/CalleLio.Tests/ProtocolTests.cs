@@ -20,6 +20,10 @@ public class WireCodecTests
             [new KeyShortcut("Ctrl+S", "Save", false)]),
         new KeyInvokePayload("Ctrl+S"),
         new SessionEndPayload("agent", "done"),
+        new QualityRequestPayload("saver"),
+        new QualityStatePayload("saver", 854, 480, 8, 400_000, "applied", 3.5, 10, 2),
+        new QualityStatePayload("nope", 0, 0, 0, 0, "rejected"),
+        new ConsentStatePayload(true),
     };
 
     [Theory, MemberData(nameof(Payloads))]

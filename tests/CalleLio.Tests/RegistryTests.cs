@@ -104,6 +104,18 @@ public class ActionRegistryTests
         Assert.Equal(new ActionResult.NotAvailable("shortcut_not_published"), await registry.InvokeShortcutAsync("Ctrl+S"));
     }
 
+    [Theory]
+    [InlineData(-0.5, 0.2, 1, 0.3, 0d, 0.2, 0.5, 0.3)]
+    [InlineData(0.8, 0.9, 0.5, 0.5, 0.8, 0.9, 0.2, 0.1)]
+    [InlineData(1.2, 0, 0.5, 0.5, null, 0, 0, 0)]
+    [InlineData(0.2, 0.2, 0, 0.5, null, 0, 0, 0)]
+    public void LayoutBudgetClipsToTheUnitSquare(double x, double y, double w, double h, double? cx, double cy, double cw, double ch)
+    {
+        var clipped = LayoutBudget.Clip(new NormalizedRect(x, y, w, h));
+        if (cx is null) Assert.Null(clipped);
+        else Assert.Equal(new NormalizedRect(cx.Value, cy, cw, ch), LayoutBudget.Round(clipped!.Value));
+    }
+
     [Fact]
     public void LayoutBudgetRoundsToFourPlaces() =>
         Assert.Equal(new NormalizedRect(0.1235, 0, 1, 0.3333), LayoutBudget.Round(new NormalizedRect(0.12345678, 0.00001, 1, 1 / 3d)));

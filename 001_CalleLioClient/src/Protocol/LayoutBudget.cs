@@ -26,4 +26,14 @@ public static class LayoutBudget
         Math.Round(rect.Y, RectPrecision),
         Math.Round(rect.W, RectPrecision),
         Math.Round(rect.H, RectPrecision));
+
+    /// <summary>Clips the rect to 0..1 on both axes; null when nothing is left.</summary>
+    public static NormalizedRect? Clip(NormalizedRect rect)
+    {
+        var left = Math.Clamp(rect.X, 0, 1);
+        var top = Math.Clamp(rect.Y, 0, 1);
+        var right = Math.Clamp(rect.X + rect.W, 0, 1);
+        var bottom = Math.Clamp(rect.Y + rect.H, 0, 1);
+        return right > left && bottom > top ? new NormalizedRect(left, top, right - left, bottom - top) : null;
+    }
 }

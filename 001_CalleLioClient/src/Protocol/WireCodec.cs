@@ -148,6 +148,29 @@ public static class WireCodec
                 if (p.Reason != null) writer.WriteString("reason", p.Reason);
                 writer.WriteEndObject();
                 break;
+            case QualityRequestPayload p:
+                writer.WriteStartObject();
+                writer.WriteString("profile", p.Profile);
+                writer.WriteEndObject();
+                break;
+            case QualityStatePayload p:
+                writer.WriteStartObject();
+                writer.WriteString("profile", p.Profile);
+                writer.WriteNumber("width", p.Width);
+                writer.WriteNumber("height", p.Height);
+                writer.WriteNumber("fps", p.Fps);
+                writer.WriteNumber("maxBitrate", p.MaxBitrate);
+                writer.WriteString("status", p.Status);
+                if (p.CaptureMs is { } captureMs) writer.WriteNumber("captureMs", captureMs);
+                if (p.FramesPublished is { } published) writer.WriteNumber("framesPublished", published);
+                if (p.DroppedFrames is { } dropped) writer.WriteNumber("droppedFrames", dropped);
+                writer.WriteEndObject();
+                break;
+            case ConsentStatePayload p:
+                writer.WriteStartObject();
+                writer.WriteBoolean("controlPreauthorized", p.ControlPreauthorized);
+                writer.WriteEndObject();
+                break;
             // Payload types without a case still get an empty object, because Decode fails when
             // the "payload" key is missing.
             default:
@@ -214,6 +237,18 @@ public static class WireCodec
                 "session.end" => new SessionEndPayload(
                     payloadElement.GetProperty("endedBy").GetString() ?? "agent",
                     GetOptionalString(payloadElement, "reason")),
+                "quality.request" => new QualityRequestPayload(payloadElement.GetProperty("profile").GetString() ?? ""),
+                "quality.state" => new QualityStatePayload(
+                    payloadElement.GetProperty("profile").GetString() ?? "",
+                    payloadElement.GetProperty("width").GetInt32(),
+                    payloadElement.GetProperty("height").GetInt32(),
+                    payloadElement.GetProperty("fps").GetDouble(),
+                    payloadElement.GetProperty("maxBitrate").GetInt32(),
+                    payloadElement.GetProperty("status").GetString() ?? "applied",
+                    payloadElement.TryGetProperty("captureMs", out var captureMs) ? captureMs.GetDouble() : null,
+                    payloadElement.TryGetProperty("framesPublished", out var published) ? published.GetInt64() : null,
+                    payloadElement.TryGetProperty("droppedFrames", out var dropped) ? dropped.GetInt64() : null),
+                "consent.state" => new ConsentStatePayload(payloadElement.GetProperty("controlPreauthorized").GetBoolean()),
                 _ => new UnknownPayload(type)
             };
             // The payload is null only when DecodeInvoke or DecodeAck meets an unrecognised
