@@ -41,6 +41,8 @@ namespace CalleLio.Client
 
         public void Dispose()
         {
+            // A second call would cancel the control lease that the first one disposed.
+            if (_stopped) return;
             _stopped = true;
             _options.Transport.DataReceived -= HandleData;
             _options.Transport.ParticipantConnected -= HandleParticipantConnected;
