@@ -19,7 +19,7 @@ session.Registry.UpdateRect("submit", new NormalizedRect(0.1, 0.7, 0.3, 0.2));
 session.Registry.RegisterShortcut(new KeyShortcutDefinition("Ctrl+S", "Save", () => Handled("Ctrl+S pressed")));
 
 string? requester = null;
-var ended = new TaskCompletionSource<string>();
+var ended = new TaskCompletionSource<string?>();
 session.AgentJoined += (identity, name) => Console.WriteLine($"agent joined: {identity} ({name})");
 session.ControlRequested += request =>
 {

@@ -55,17 +55,20 @@ public class LiveSupportSessionTests(StubServerFixture server) : IClassFixture<S
 
         await session.StartAsync();
         var room = (await Recorded(session.SessionId)).GetProperty("roomName").GetString()!;
+        session.SetMasks([new NormalizedRect(0, 0, 0.5, 1)]);
         await session.BeginSharingAsync(window.Handle);
         await DeviceAgentTests.Until(() => Saw("quality auto 300"));
+        using (var frame = await server.NextFrameAsync(room))
+            Assert.Equal((true, false), (frame.GetPixel(145, 5).IsBlack(), frame.GetPixel(155, 5).IsBlack()));
         var agent = new TestAgent(server, session.SessionId, room);
         await server.AgentJoinsAsync(room, "agent:ann", "Ann");
         await DeviceAgentTests.Until(() => Saw("joined agent:ann Ann"));
 
         await agent.SendAsync(new ControlRequestedPayload("agent:ann"));
         await DeviceAgentTests.Until(() => Saw("requested agent:ann"));
+        await session.RejectControlAsync("agent:ann");
         await session.GrantControlAsync("agent:ann");
         Assert.Equal("agent:ann", (await agent.NextAsync<ControlGrantedPayload>()).AgentIdentity);
-        Assert.Equal("granted", (await Recorded(session.SessionId)).GetProperty("consents")[0].GetProperty("decision").GetString());
 
         var revision = session.Registry.Revision;
         await agent.SendAsync(new ActionInvokePayload(ActionOperation.Activate, new NormalizedPoint(0.2, 0.8), 0), revision);
@@ -84,7 +87,7 @@ public class LiveSupportSessionTests(StubServerFixture server) : IClassFixture<S
         Assert.Equal("agent:ann", (await agent.NextAsync<ControlRevokedPayload>()).AgentIdentity);
         await session.ReturnControlAsync();
         await agent.NextAsync<ControlGrantedPayload>(2);
-        Assert.Equal(["granted", "revoked", "granted"], (await Recorded(session.SessionId)).GetProperty("consents").EnumerateArray().Select(c => c.GetProperty("decision").GetString()));
+        Assert.Equal(["rejected", "granted", "revoked", "granted"], (await Recorded(session.SessionId)).GetProperty("consents").EnumerateArray().Select(c => c.GetProperty("decision").GetString()));
         session.SetControlPreauthorized(true);
         Assert.True((await agent.NextAsync<ConsentStatePayload>()).ControlPreauthorized);
 
