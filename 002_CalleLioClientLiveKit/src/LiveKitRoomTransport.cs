@@ -178,11 +178,10 @@ public sealed class LiveKitRoomTransport : ICalleLioTransport, IAsyncDisposable
         try
         {
             using var document = JsonDocument.Parse(metadata);
-            // A non-string displayName makes GetString throw InvalidOperationException, which the
-            // JsonException catch does not handle.
+            // A non-string displayName makes GetString throw InvalidOperationException: malformed too.
             return document.RootElement.TryGetProperty("displayName", out var element) ? element.GetString() : null;
         }
-        catch (JsonException)
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException)
         {
             return null;
         }

@@ -85,9 +85,10 @@ public class LiveKitTests(StubServerFixture server) : IClassFixture<StubServerFi
         Assert.Equal([("agent:ann", "Ann")], agents);
 
         await server.AgentJoinsAsync(session.RoomName, "agent:bob", metadata: "{\"displayName\":\"Bob\"}");
+        await server.AgentJoinsAsync(session.RoomName, "agent:cy", metadata: "{\"displayName\":5}");
         await server.AgentJoinsAsync(session.RoomName, "observer");
-        await DeviceAgentTests.Until(() => transport.Room.RemoteParticipants.Count == 3);
-        lock (agents) Assert.Equal([("agent:ann", "Ann"), ("agent:bob", "Bob")], agents);
+        await DeviceAgentTests.Until(() => transport.Room.RemoteParticipants.Count == 4);
+        lock (agents) Assert.Equal([("agent:ann", "Ann"), ("agent:bob", "Bob"), ("agent:cy", null)], agents);
 
         await transport.PublishDataAsync(Encoding.UTF8.GetBytes("hello"), true, "chat");
         await DeviceAgentTests.Until(() => server.AgentReceivedAsync(session.RoomName, "agent:bob").Result.Length == 1);
