@@ -48,41 +48,42 @@ namespace LiveKit.Rtc
 
     public sealed class RemoteParticipant(string identity, string? name, string? metadata) : Participant(identity, name, metadata);
 
-    public sealed class DataReceivedEventArgs(byte[] data, RemoteParticipant? participant, string? topic) : EventArgs
+    public sealed class DataReceivedEventArgs(byte[] data, RemoteParticipant? participant) : EventArgs
     {
         public byte[] Data { get; } = data;
         public RemoteParticipant? Participant { get; } = participant;
-        public string? Topic { get; } = topic;
     }
 
     public sealed class LocalTrackPublication(string sid) { public string Sid { get; } = sid; }
 
-    public sealed class LocalVideoTrack(string name, VideoSource source)
+    public sealed class LocalVideoTrack(VideoSource source)
     {
-        public string Name { get; } = name;
         internal VideoSource Source { get; } = source;
     }
 
-    public sealed class VideoFrame(int width, int height, VideoBufferType type, byte[] data, IDictionary<string, object> extra)
+    /// <summary>The pixels go to the server as BGRA, the only layout this project sends.</summary>
+    public sealed class VideoFrame
     {
-        public int Width { get; } = width;
-        public int Height { get; } = height;
-        public VideoBufferType Type { get; } = type;
-        public byte[] Data { get; } = data;
+        public VideoFrame(int width, int height, VideoBufferType type, byte[] data, IDictionary<string, object> extra) =>
+            (Width, Height, Data) = (width, height, data);
+
+        public int Width { get; }
+        public int Height { get; }
+        public byte[] Data { get; }
     }
 
     /// <summary>Frames captured into a published source go to the room server; a frame is dropped
     /// while the previous one is still being sent.</summary>
-    public sealed class VideoSource(int width, int height) : IDisposable
+    public sealed class VideoSource : IDisposable
     {
         private volatile Room? _room;
         private string _sid = "";
         private int _sending;
 
-        public int Width { get; } = width;
-        public int Height { get; } = height;
+        /// <summary>Each frame carries its own size, so the source's size is not kept.</summary>
+        public VideoSource(int width, int height) { }
 
-        public LocalVideoTrack CreateTrack(string name) => new(name, this);
+        public LocalVideoTrack CreateTrack(string name) => new(this);
 
         internal void Attach(Room? room, string sid) => (_sid, _room) = (sid, room);
 
@@ -172,7 +173,7 @@ namespace LiveKit.Rtc
                         case "data":
                             var from = json.GetProperty("from").GetString()!;
                             DataReceived?.Invoke(this, new DataReceivedEventArgs(json.GetProperty("data").GetBytesFromBase64(),
-                                _remote.GetValueOrDefault(from) ?? new RemoteParticipant(from, null, null), json.GetProperty("topic").GetString()));
+                                _remote.GetValueOrDefault(from) ?? new RemoteParticipant(from, null, null)));
                             break;
                     }
                 }

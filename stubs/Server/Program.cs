@@ -259,8 +259,9 @@ public static class StubServer
             await http.Request.Body.CopyToAsync(body);
             lock (sync)
             {
-                if (!RoomNamed(room).Members.TryGetValue(identity, out var agent) || agent.Socket != null) return Error(404, "agent_not_found", "No such agent in the room.");
-                Deliver(rooms[room], agent, topic ?? "", reliable ?? true, body.ToArray());
+                var state = RoomNamed(room);
+                if (!state.Members.TryGetValue(identity, out var agent) || agent.Socket != null) return Error(404, "agent_not_found", "No such agent in the room.");
+                Deliver(state, agent, topic ?? "", reliable ?? true, body.ToArray());
                 return Results.Json(new { });
             }
         });
@@ -277,8 +278,9 @@ public static class StubServer
         {
             lock (sync)
             {
-                if (!RoomNamed(room).Members.TryGetValue(identity, out var member)) return Error(404, "participant_not_found", "No such participant.");
-                Leave(rooms[room], member);
+                var state = RoomNamed(room);
+                if (!state.Members.TryGetValue(identity, out var member)) return Error(404, "participant_not_found", "No such participant.");
+                Leave(state, member);
                 return Results.Json(new { });
             }
         });
