@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using CalleLio.Client.Protocol;
@@ -62,6 +63,19 @@ public class WireCodecTests
         Assert.Equal([ActionOperation.Activate], payload.Elements[0].Operations);
         Assert.True(payload.Shortcuts![0].Enabled);
         Assert.Null(((LayoutDeltaPayload)WireCodec.Decode(WireCodec.Encode(WireCodec.BuildMessage(new LayoutDeltaPayload(1, [], []), "s", 1)))!.Payload).Shortcuts);
+    }
+
+    [Fact]
+    public void TimestampsIgnoreTheCurrentCulture()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH") { DateTimeFormat = { TimeSeparator = "." } };
+        try
+        {
+            var envelope = WireCodec.BuildMessage(new ConsentStatePayload(true), "s", 1, now: new DateTimeOffset(2026, 1, 1, 10, 0, 0, TimeSpan.Zero)).Envelope;
+            Assert.Equal(("2026-01-01T10:00:00.000Z", "2026-01-01T10:00:05.000Z"), (envelope.SentAt, envelope.ExpiresAt));
+        }
+        finally { CultureInfo.CurrentCulture = culture; }
     }
 }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -369,8 +370,8 @@ public static class WireCodec
             SessionId: sessionId,
             CommandId: Guid.NewGuid().ToString(),
             Sequence: sequence,
-            SentAt: sentAt.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'"),
-            ExpiresAt: (sentAt + (ttl ?? TimeSpan.FromSeconds(5))).UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'"),
+            SentAt: sentAt.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture),
+            ExpiresAt: (sentAt + (ttl ?? TimeSpan.FromSeconds(5))).UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture),
             LayoutRevision: layoutRevision);
         return new WireMessage(envelope, payload);
     }
