@@ -57,12 +57,17 @@ namespace CalleLio.Client
         {
             // Cancelling the old lease first stops its expiry timer, so each grant starts a full
             // ControlLeaseDuration from now.
-            _controlLease?.Cancel();
-            _controlLease?.Dispose();
             var lease = new CancellationTokenSource();
-            _controlLease = lease;
-            _consent = ConsentLevel.Control;
-            _controllerIdentity = agentIdentity;
+            // The lease swap is under the same lock as the expiry check, so a timer that fires
+            // meanwhile either revokes before it or finds the new lease.
+            lock (_sync)
+            {
+                _controlLease?.Cancel();
+                _controlLease?.Dispose();
+                _controlLease = lease;
+                _consent = ConsentLevel.Control;
+                _controllerIdentity = agentIdentity;
+            }
             Send(new ControlGrantedPayload(agentIdentity));
             _options.Callbacks.OnConsentChanged?.Invoke(ConsentLevel.Control, agentIdentity);
             // Fire-and-forget; cancellation ends the delay quietly through the catch below.
@@ -90,7 +95,7 @@ namespace CalleLio.Client
                 await Task.Delay(_options.ControlLeaseDuration, lease.Token).ConfigureAwait(false);
                 // Only the lease that is still current may revoke; a newer grant replaces
                 // _controlLease, so a stale timer that wakes late leaves the new grant alone.
-                if (ReferenceEquals(_controlLease, lease) && !_stopped) SetControlRevoked();
+                lock (_sync) if (ReferenceEquals(_controlLease, lease) && !_stopped) SetControlRevoked();
             }
             catch (OperationCanceledException)
             {
