@@ -14,7 +14,7 @@ sealed class GestureExecutor:IDisposable{private ActionRegistry registry;private
 public async Task<ActionResult> HandleAsync(GesturePayload payload,int revision,Func<bool> authorized){Active? active;lock(_sync)active=_active;
 if(payload.Phase is "start"){if(active is not null)return new ActionResult.Rejected("gesture_busy");
 var area=registry.GetTouchArea(payload.RegionId);if(area is null||!area.Gestures.Contains(payload.Kind))return new ActionResult.NotAvailable("gesture_not_supported");
-active=new Active(payload,area,revision,authorized);lock(_sync){_active=active;_lastUpdate=_clock.ElapsedMilliseconds;}
+active=new Active(payload,area,revision,authorized);lock(_sync){if(_active is not null)return new ActionResult.Rejected("gesture_busy");_active=active;_lastUpdate=_clock.ElapsedMilliseconds;}
 _watchdog??=new Timer(_=>Check(),null,250,250);}
 if(active is null||active.Payload.GestureId!=payload.GestureId||active.Payload.RegionId!=payload.RegionId||active.Payload.Kind!=payload.Kind)return new ActionResult.Rejected("gesture_not_active");
 if(payload.Phase=="cancel"){Cancel();return ActionResult.Ok;}
