@@ -84,7 +84,7 @@ public class LiveSupportSession : IAsyncDisposable
         _capture = capture;
         capture.SetMasks(_masks);
         capture.QualityChanged += state => { _agent?.ReportQuality(state); QualityChanged?.Invoke(state); };
-        capture.CaptureFailed += reason => { if (reason == "window_closed") { StopLocal(); _ = StopAsync(reason); } };
+        capture.CaptureFailed += reason => { if (reason == "window_closed") { _ = StopAsync(reason); } };
         await capture.StartAsync(transport.Room, _hwnd, 1600, 15, _lifetime.Token).ConfigureAwait(false);
         // Stop may have been requested while the track was being published, so the new capture is
         // stopped at once; otherwise a quality profile chosen earlier is reapplied.
