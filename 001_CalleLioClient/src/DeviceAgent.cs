@@ -55,13 +55,13 @@ namespace CalleLio.Client
 
         public void SetControlGranted(string agentIdentity)
         {
-            // Cancelling the old lease first stops its expiry timer, so each grant starts a full
-            // ControlLeaseDuration from now.
             var lease = new CancellationTokenSource();
             // The lease swap is under the same lock as the expiry check, so a timer that fires
             // meanwhile either revokes before it or finds the new lease.
             lock (_sync)
             {
+                // Cancelling the old lease first stops its expiry timer, so each grant starts a full
+                // ControlLeaseDuration from now.
                 _controlLease?.Cancel();
                 _controlLease?.Dispose();
                 _controlLease = lease;
