@@ -18,7 +18,7 @@ public class LiveSupportSession : IAsyncDisposable
     private Task _disposeTask;
     private Task _serverCleanup;
     private long _permissionGeneration;
-    private string _deviceToken;
+    private string _deviceSessionToken;
     private CalleLio.Client.Protocol.NormalizedRect[] _masks = Array.Empty<CalleLio.Client.Protocol.NormalizedRect>();
     private string _quality = "auto";
     public string SessionId { get; private set; }
@@ -48,7 +48,7 @@ public class LiveSupportSession : IAsyncDisposable
             if (_stopping || SessionId != null) return;
             var session = await _client.CreateSessionAsync(externalUserId, new Dictionary<string, string>
             { ["model"] = "Windows WPF", ["os"] = Environment.OSVersion.VersionString, ["sdkVersion"] = "0.2.0", ["platform"] = "windows" }, _lifetime.Token).ConfigureAwait(false);
-            SessionId = session.SessionId; _deviceToken = session.DeviceSessionToken;
+            SessionId = session.SessionId; _deviceSessionToken = session.DeviceSessionToken;
             _lifetime.Token.ThrowIfCancellationRequested();
             _transport = new LiveKitRoomTransport(new LiveKitReconnectOptions(RefreshTokenAsync));
             _transport.AgentJoined += (id, name) => { if (!_stopping) AgentJoined?.Invoke(id, name); };
@@ -94,11 +94,11 @@ public class LiveSupportSession : IAsyncDisposable
     public void SetControlPreauthorized(bool value) { if (!_stopping) _agent?.SetControlPreauthorized(value); }
     public async Task GrantControlAsync(string agentIdentity)
     {
-        if (_stopping || !IsSharing || SessionId == null || _deviceToken == null) return;
+        if (_stopping || !IsSharing || SessionId == null || _deviceSessionToken == null) return;
         // The generation is read before the network call so a revoke, reconnect or stop that
         // happens while the consent post is in flight makes the grant below a no-op.
         var generation = Interlocked.Read(ref _permissionGeneration);
-        await _client.PostControlConsentAsync(SessionId, _deviceToken, "granted", agentIdentity, _lifetime.Token).ConfigureAwait(false);
+        await _client.PostControlConsentAsync(SessionId, _deviceSessionToken, "granted", agentIdentity, _lifetime.Token).ConfigureAwait(false);
         lock (_disposeSync)
         {
             // Checked under the same lock that revoke, reconnect and stop use to bump the
@@ -107,7 +107,7 @@ public class LiveSupportSession : IAsyncDisposable
             LastControllerIdentity = agentIdentity; _agent?.SetControlGranted(agentIdentity);
         }
     }
-    public Task RejectControlAsync(string agentIdentity) => SessionId == null || _deviceToken == null ? Task.CompletedTask : _client.PostControlConsentAsync(SessionId, _deviceToken, "rejected", agentIdentity, _lifetime.Token);
+    public Task RejectControlAsync(string agentIdentity) => SessionId == null || _deviceSessionToken == null ? Task.CompletedTask : _client.PostControlConsentAsync(SessionId, _deviceSessionToken, "rejected", agentIdentity, _lifetime.Token);
     public async Task RevokeControlAsync()
     {
         string controller;
@@ -115,9 +115,9 @@ public class LiveSupportSession : IAsyncDisposable
         // awaiting its post is discarded; the server post is best effort and its failure is
         // swallowed.
         lock (_disposeSync) { Interlocked.Increment(ref _permissionGeneration); controller = _agent?.ControllerIdentity; _agent?.SetControlRevoked(); }
-        if (controller != null && SessionId != null && _deviceToken != null)
+        if (controller != null && SessionId != null && _deviceSessionToken != null)
         {
-            try { await _client.PostControlConsentAsync(SessionId, _deviceToken, "revoked", controller, _lifetime.Token).ConfigureAwait(false); } catch { }
+            try { await _client.PostControlConsentAsync(SessionId, _deviceSessionToken, "revoked", controller, _lifetime.Token).ConfigureAwait(false); } catch { }
         }
     }
     public Task ReturnControlAsync() => LastControllerIdentity == null ? Task.CompletedTask : GrantControlAsync(LastControllerIdentity);
@@ -132,17 +132,17 @@ public class LiveSupportSession : IAsyncDisposable
     /// The server end call is created at most once, whichever of stop, startup failure or dispose
     /// gets here first; later callers share the same task.
     /// </summary>
-    private Task CleanupServerAsync(string reason) { lock (_disposeSync) { return SessionId == null || _deviceToken == null ? Task.CompletedTask : (_serverCleanup ??= EndServerAsync(SessionId, _deviceToken, reason)); } }
+    private Task CleanupServerAsync(string reason) { lock (_disposeSync) { return SessionId == null || _deviceSessionToken == null ? Task.CompletedTask : (_serverCleanup ??= EndServerAsync(SessionId, _deviceSessionToken, reason)); } }
     private async Task EndServerAsync(string sessionId, string token, string reason)
     { try { using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10)); await _client.EndSessionAsync(sessionId, token, reason, timeout.Token).ConfigureAwait(false); } catch { } }
 
     private async Task<string> RefreshTokenAsync(CancellationToken token)
     {
         if (SessionId == null) throw new InvalidOperationException("Session has not started.");
-        var response = await _client.RefreshDeviceTokenAsync(SessionId, _deviceToken, token).ConfigureAwait(false);
+        var response = await _client.RefreshDeviceTokenAsync(SessionId, _deviceSessionToken, token).ConfigureAwait(false);
         // The device session token is replaced under the lock so consent posts and server cleanup
         // read a consistent token after a refresh.
-        lock (_disposeSync) _deviceToken = response.DeviceSessionToken;
+        lock (_disposeSync) _deviceSessionToken = response.DeviceSessionToken;
         return response.DeviceToken;
     }
 
