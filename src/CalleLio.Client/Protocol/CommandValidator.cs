@@ -53,7 +53,7 @@ public sealed class CommandValidator
     {
         // Failures on lossy commands are reported as silent.
         var silent = !message.Payload.Reliable;
-        ValidationResult Silent(string reason, AckStatus status = AckStatus.Rejected) =>
+        ValidationResult Fail(string reason, AckStatus status = AckStatus.Rejected) =>
             new(false, status, reason, silent);
 
         var envelope = message.Envelope;
@@ -61,57 +61,57 @@ public sealed class CommandValidator
         // Only version 1 is accepted; any other value is rejected before session or duplicate
         // checks.
         if (envelope.ProtocolVersion != 1)
-            return Silent("protocol_version_mismatch");
+            return Fail("protocol_version_mismatch");
 
         if (envelope.SessionId != context.SessionId)
-            return Silent("session_mismatch");
+            return Fail("session_mismatch");
 
         // A known command ID is rejected even if its sequence would pass, so re-sent IDs never
         // reach the consent checks.
         if (_seen.Contains(envelope.CommandId))
-            return Silent("duplicate_command");
+            return Fail("duplicate_command");
 
         if (!TryParseIso(envelope.SentAt, out var sentAt) || !TryParseIso(envelope.ExpiresAt, out var expiresAt))
-            return Silent("invalid_timestamp");
+            return Fail("invalid_timestamp");
 
         var now = _now();
         // Both bounds widen by the skew: with 10 s skew, a command that expired 9 s ago still
         // passes, one sent 9 s ahead also passes.
         if (expiresAt < now - _clockSkew)
-            return Silent("expired");
+            return Fail("expired");
         // A command dated in the future is a clock/authenticity anomaly (protocol.md §11.1 clock skew).
         if (sentAt > now + _clockSkew)
-            return Silent("sent_in_future");
+            return Fail("sent_in_future");
 
         // Replay: sequence must be strictly greater than the last accepted one for this sender+lane.
         var floorKey = context.SenderIdentity + "#" + (message.Payload.Reliable ? "reliable" : "lossy");
         // Reliable and lossy traffic keep separate floors, so sequence 5 on the lossy lane does
         // not block sequence 3 on the reliable lane.
         if (_lastSequence.TryGetValue(floorKey, out var last) && envelope.Sequence <= last)
-            return Silent("sequence_replay");
+            return Fail("sequence_replay");
 
         // Authorization & consent by command family.
         switch (message.Payload)
         {
             case KeyInvokePayload:
                 if (context.Consent != ConsentLevel.Control)
-                    return Silent("no_control_consent");
+                    return Fail("no_control_consent");
                 if (context.ControllerIdentity is null || context.SenderIdentity != context.ControllerIdentity)
-                    return Silent("not_controller");
+                    return Fail("not_controller");
                 break;
 
             case ActionInvokePayload:
                 if (context.Consent != ConsentLevel.Control)
-                    return Silent("no_control_consent");
+                    return Fail("no_control_consent");
                 if (context.ControllerIdentity is null || context.SenderIdentity != context.ControllerIdentity)
-                    return Silent("not_controller");
+                    return Fail("not_controller");
                 // Revision binding (§6.3): a revision mismatch means the element request was built
                 // against a layout the host has already superseded — surface as stale_layout.
                 if (envelope.LayoutRevision is not { } revision)
-                    return Silent("missing_layout_revision");
+                    return Fail("missing_layout_revision");
                 // Only this check reports StaleLayout; every other failure reports Rejected.
                 if (revision != context.CurrentLayoutRevision)
-                    return Silent("stale_layout", AckStatus.StaleLayout);
+                    return Fail("stale_layout", AckStatus.StaleLayout);
                 break;
         }
 
