@@ -35,7 +35,7 @@ public sealed class CalleLioClient : ICalleLioSessionApi
             ["x-callelio-key"] = config.PublishableKey
         }, new
         {
-            protocolVersion = 1,
+            protocolVersion = Protocol.CalleLioProtocol.Version,
             supportsControl = true,
             externalUserId,
             deviceInfo = deviceInfo ?? new Dictionary<string, string>()

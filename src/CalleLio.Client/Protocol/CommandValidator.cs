@@ -60,7 +60,7 @@ public sealed class CommandValidator
 
         // Only version 1 is accepted; any other value is rejected before session or duplicate
         // checks.
-        if (envelope.ProtocolVersion != 1)
+        if (envelope.ProtocolVersion != CalleLioProtocol.Version)
             return Fail("protocol_version_mismatch");
 
         if (envelope.SessionId != context.SessionId)
