@@ -19,7 +19,7 @@ public class LiveSupportSession : IAsyncDisposable
     private Task _serverCleanup;
     private long _permissionGeneration;
     private string _deviceSessionToken;
-    private CalleLio.Client.Protocol.NormalizedRect[] _masks = Array.Empty<CalleLio.Client.Protocol.NormalizedRect>();
+    private NormalizedRect[] _masks = Array.Empty<NormalizedRect>();
     private string _quality = "auto";
     public string SessionId { get; private set; }
     public bool IsSharing => !_stopping && _capture != null;
@@ -90,7 +90,7 @@ public class LiveSupportSession : IAsyncDisposable
         // stopped at once; otherwise a quality profile chosen earlier is reapplied.
         if (_stopping) capture.StopPublishing(); else if (_quality != "auto") capture.SetQuality(_quality);
     }
-    public void SetMasks(IEnumerable<CalleLio.Client.Protocol.NormalizedRect> masks) { _masks = masks.ToArray(); _capture?.SetMasks(_masks); }
+    public void SetMasks(IEnumerable<NormalizedRect> masks) { _masks = masks.ToArray(); _capture?.SetMasks(_masks); }
     public void SetControlPreauthorized(bool value) { if (!_stopping) _agent?.SetControlPreauthorized(value); }
     public async Task GrantControlAsync(string agentIdentity)
     {

@@ -50,13 +50,12 @@ public sealed class ScreenCapturePublisher : IDisposable, IAsyncDisposable
             _room = room;
             _source = new VideoSource(Width, Height);
             var track = _source.CreateTrack("screen");
-            var publication = await participant.PublishTrackAsync(track, new TrackPublishOptions
+            _publication = await participant.PublishTrackAsync(track, new TrackPublishOptions
             {
-                Source = global::LiveKit.Proto.TrackSource.SourceScreenshare,
+                Source = TrackSource.SourceScreenshare,
                 Simulcast = false,
                 VideoEncoding = new VideoEncodingOptions { MaxBitrate = 1_500_000, MaxFramerate = (uint)framesPerSecond }
             }, _loop.Token).ConfigureAwait(false);
-            _publication = publication;
             // The capture loop only starts when stop was not requested while the publish was
             // awaited.
             if (!_stopping) _captureTask = Task.Run(() => CaptureLoop(bounds, framesPerSecond, _loop.Token));

@@ -294,11 +294,11 @@ public static class WireCodec
 
     private static LayoutDeltaPayload DecodeLayout(JsonElement payload)
     {
-        var elements = new System.Collections.Generic.List<LayoutElement>();
+        var elements = new List<LayoutElement>();
         foreach (var element in payload.GetProperty("elements").EnumerateArray())
         {
             var rect = element.GetProperty("rect");
-            var operations = new System.Collections.Generic.List<ActionOperation>();
+            var operations = new List<ActionOperation>();
             foreach (var op in element.GetProperty("operations").EnumerateArray())
             {
                 var wire = op.GetString() ?? "";
@@ -321,11 +321,11 @@ public static class WireCodec
                 GetOptionalString(element, "label")));
         }
 
-        System.Collections.Generic.List<KeyShortcut>? shortcuts = null;
+        List<KeyShortcut>? shortcuts = null;
         // An absent or non-array "shortcuts" value leaves the list null.
         if (payload.TryGetProperty("shortcuts", out var shortcutsProp) && shortcutsProp.ValueKind == JsonValueKind.Array)
         {
-            shortcuts = new System.Collections.Generic.List<KeyShortcut>();
+            shortcuts = new List<KeyShortcut>();
             foreach (var shortcut in shortcutsProp.EnumerateArray())
             {
                 // A shortcut without "enabled" counts as enabled.
