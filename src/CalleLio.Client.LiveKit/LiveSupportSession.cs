@@ -1,5 +1,3 @@
-using System.Collections.Concurrent;
-using System.Text.Json;
 using CalleLio.Client.Protocol;
 
 namespace CalleLio.Client.LiveKit;

@@ -1,8 +1,6 @@
-using System.Text.Json;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using System.Collections.Concurrent;
 using CalleLio.Client.Protocol;
 namespace CalleLio.Client; public sealed record TouchInvocation(string Phase,string Kind,NormalizedPoint Point,NormalizedPoint? Delta,Func<bool> IsAuthorized);
 /// <summary>

@@ -1,7 +1,4 @@
 using System;
-using System.Net.Http.Json;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace CalleLio.Client
 {

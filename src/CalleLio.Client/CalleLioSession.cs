@@ -1,10 +1,6 @@
 using System.Collections.Generic;
-using System.Net.Http.Json;
-using System.Net.WebSockets;
-using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using CalleLio.Client.Protocol;
 
 namespace CalleLio.Client;
 

@@ -1,6 +1,3 @@
-using System.Text.Json;
-using System.Text.Json.Serialization;
-
 namespace CalleLio.Client.Protocol;
 
 public sealed record GesturePayload(string Phase, string GestureId, string RegionId, string Kind, NormalizedPoint Point, NormalizedPoint? Delta = null) : WirePayload

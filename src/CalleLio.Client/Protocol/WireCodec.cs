@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace CalleLio.Client.Protocol;
 
@@ -180,11 +179,6 @@ public static class WireCodec
                 break;
         }
     }
-
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web)
-    {
-        DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull
-    };
 
     /// <summary>
     /// Returns null for anything that cannot be read as a message: non-object JSON, a missing or
