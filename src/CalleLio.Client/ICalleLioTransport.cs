@@ -11,7 +11,7 @@ namespace CalleLio.Client
     public interface ICalleLioTransport
     {
         Task PublishDataAsync(byte[] data, bool reliable, string topic, CancellationToken cancellationToken = default);
-        event Action<byte[], string>? DataReceived;          // data, topic
+        event Action<byte[], string>? DataReceived;          // data, sender identity
         event Action? ParticipantConnected;
         event Action? Disconnected;
     }
